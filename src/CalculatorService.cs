@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+
+namespace WCFServiceNamespace
+{
+    public class CalculatorService : ICalculator
+    {
+        /// <summary>
+        /// Private, so only WCF creates instances; each session gets its own object.
+        /// </summary>
+        private CalculatorService()
+        {
+            Initialize();
+        }
+
+        /// <summary>
+        /// Only the first service instance attaches its callBack to the shared event, so one
+        /// handler serves every subscriber.
+        /// </summary>
+        void Initialize()
+        {
+            if (!InstancedComm.GetInstance().initialized)
+            {
+                InstancedComm.GetInstance().CallbackEvent += new CallBackEventHandler(callBack);
+                InstancedComm.GetInstance().initialized = true;
+            }
+
+        }
+
+        ///<summary>
+        /// Simple method to checking all clients and removing subscribers
+        /// that have either closed their proxy connection or who have
+        /// closed their proxy session.
+        /// </summary>
+        public void callBack(int callBacksMade)
+        {
+            // One round sends the same counter value to every subscribed client.
+            WCFCallbackCaller(proxy => proxy.MakeACallback(callBacksMade));
+        }
+        
+        ///<summary>
+        /// Simple method to run through our known clients
+        /// and call the callback ontop of all them
+        /// </summary>
+        /// 
+        void WCFCallbackCaller(Action<ICallback> action)
+        {
+            // Iterates a copy so clients can be removed from the list during the loop.
+            foreach (var proxy in InstancedComm.GetInstance().subscribedClients.ToArray())
+            {
+                var temp = proxy;
+                try
+                {
+                    action(temp);
+                }
+                catch (System.ObjectDisposedException)
+                {
+                    // A disposed channel means the client has gone, so it is dropped and not
+                    // called again.
+                    InstancedComm.GetInstance().subscribedClients.Remove(temp);
+                }
+            }
+        }
+        
+        /// <summary>
+        /// Registers the caller's callback channel once; calling again in the same session does not
+        /// add a duplicate.
+        /// </summary>
+        public bool Subscribe()
+        {
+            InstancedComm.GetInstance().trz_service.TraceMsgInfo("Subscribing client...");
+            try
+            {
+                // Throws outside a service call context, which is caught here and reported as
+                // false.
+                ICallback proxy = OperationContext.Current.GetCallbackChannel<ICallback>();
+                if (!InstancedComm.GetInstance().subscribedClients.Contains(proxy))
+                {
+                    InstancedComm.GetInstance().subscribedClients.Add(proxy);
+                    InstancedComm.GetInstance().trz_service.TraceMsgInfo("Client added");
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                InstancedComm.GetInstance().trz_service.TraceMsgInfo("Subscribe exception:" + ex.ToString());
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Returns true even if the caller was not subscribed.
+        /// </summary>
+        public bool UnSubscribe()
+        {
+            try
+            {
+                ICallback proxy = OperationContext.Current.GetCallbackChannel<ICallback>();
+                if (InstancedComm.GetInstance().subscribedClients.Contains(proxy))
+                {
+                    InstancedComm.GetInstance().subscribedClients.Remove(proxy);
+                }
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public double Add(double n1, double n2)
+        {
+            double result = n1 + n2;
+            return result;
+        }
+
+        public double Subtract(double n1, double n2)
+        {
+            double result = n1 - n2;
+            return result;
+        }
+
+        public double Multiply(double n1, double n2)
+        {
+            double result = n1 * n2;
+            return result;
+        }
+
+        public double Divide(double n1, double n2)
+        {
+            // Floating-point division: dividing by zero gives infinity or NaN, not an exception.
+            double result = n1 / n2;
+            return result;
+        }
+    }
+}

@@ -58,7 +58,7 @@ namespace WCFServiceNamespace
                 {
                     // A disposed channel means the client has gone, so it is dropped and not
                     // called again.
-                    InstancedComm.GetInstance().subscribedClients.Remove(temp);
+                    InstancedComm.GetInstance().subscribedClients.RemoveAll(client => ReferenceEquals(client, temp));
                 }
             }
         }
@@ -75,7 +75,7 @@ namespace WCFServiceNamespace
                 // Throws outside a service call context, which is caught here and reported as
                 // false.
                 ICallback proxy = OperationContext.Current.GetCallbackChannel<ICallback>();
-                if (!InstancedComm.GetInstance().subscribedClients.Contains(proxy))
+                if (!InstancedComm.GetInstance().subscribedClients.Exists(SessionOf(proxy)))
                 {
                     InstancedComm.GetInstance().subscribedClients.Add(proxy);
                     InstancedComm.GetInstance().trz_service.TraceMsgInfo("Client added");
@@ -97,9 +97,9 @@ namespace WCFServiceNamespace
             try
             {
                 ICallback proxy = OperationContext.Current.GetCallbackChannel<ICallback>();
-                if (InstancedComm.GetInstance().subscribedClients.Contains(proxy))
+                if (InstancedComm.GetInstance().subscribedClients.Exists(SessionOf(proxy)))
                 {
-                    InstancedComm.GetInstance().subscribedClients.Remove(proxy);
+                    InstancedComm.GetInstance().subscribedClients.RemoveAll(SessionOf(proxy));
                 }
                 return true;
             }
@@ -107,6 +107,15 @@ namespace WCFServiceNamespace
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Finds the entries of a caller's session by its session id: the callback proxies of one session
+        /// need not be one object, nor equal to each other.
+        /// </summary>
+        static Predicate<ICallback> SessionOf(ICallback proxy)
+        {
+            return client => ((IContextChannel)client).SessionId == ((IContextChannel)proxy).SessionId;
         }
 
         public double Add(double n1, double n2)

@@ -103,6 +103,11 @@ namespace WCFServiceNamespace
             int intNextNumFile;
             FileInfo finf;
             int intListenerIndex = 0;
+            // A manager from GetTraceManager has no file of its own to check or rotate.
+            if (trace_file == null)
+            {
+                return;
+            }
             if (!System.IO.File.Exists(strTraceFilePath + @"\" + strTraceFileName))
             {
                 Trace.Listeners.Clear();

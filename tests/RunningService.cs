@@ -20,7 +20,7 @@ namespace WCFService.Tests
     sealed class RunningService : IDisposable
     {
         public static readonly string Folder = Path.GetDirectoryName(typeof(ICalculator).Assembly.Location);
-        public static readonly string LogFile = Path.Combine(Folder, "WCFServiceLog_01.log");
+        static readonly string LogFile = Path.Combine(Folder, "WCFServiceLog_01.log");
         static readonly string LockFile = Path.Combine(Folder, "WCFService.lock");
         readonly Process process;
 

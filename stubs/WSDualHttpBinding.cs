@@ -42,8 +42,8 @@ namespace System.ServiceModel
 
         public override IChannelListener<TChannel> BuildChannelListener<TChannel>(BindingContext context)
         {
-            Uri uri = context.ListenUriRelativeAddress == "" ? context.ListenUriBaseAddress : new Uri(context.ListenUriBaseAddress, context.ListenUriRelativeAddress);
-            return (IChannelListener<TChannel>)new DualHttpChannelListener(context.Binding, Encoder(context), uri);
+            // Mono's ServiceHost hands the endpoint's whole address here, with no relative part.
+            return (IChannelListener<TChannel>)new DualHttpChannelListener(context.Binding, Encoder(context), context.ListenUriBaseAddress);
         }
 
         static MessageEncoder Encoder(BindingContext context)

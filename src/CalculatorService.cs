@@ -20,10 +20,13 @@ namespace WCFServiceNamespace
         /// </summary>
         void Initialize()
         {
-            if (!InstancedComm.GetInstance().initialized)
+            lock (InstancedComm.GetInstance())
             {
-                InstancedComm.GetInstance().CallbackEvent += new CallBackEventHandler(callBack);
-                InstancedComm.GetInstance().initialized = true;
+                if (!InstancedComm.GetInstance().initialized)
+                {
+                    InstancedComm.GetInstance().CallbackEvent += new CallBackEventHandler(callBack);
+                    InstancedComm.GetInstance().initialized = true;
+                }
             }
 
         }
@@ -46,19 +49,28 @@ namespace WCFServiceNamespace
         /// 
         void WCFCallbackCaller(Action<ICallback> action)
         {
-            // Iterates a copy so clients can be removed from the list during the loop.
-            foreach (var proxy in InstancedComm.GetInstance().subscribedClients.ToArray())
+            // Iterates a copy so clients can be removed from the list during the loop; the list itself
+            // is locked wherever it is read or changed, as clients subscribe on other threads.
+            ICallback[] clients;
+            lock (InstancedComm.GetInstance().subscribedClients)
+            {
+                clients = InstancedComm.GetInstance().subscribedClients.ToArray();
+            }
+            foreach (var proxy in clients)
             {
                 var temp = proxy;
                 try
                 {
                     action(temp);
                 }
-                catch (System.ObjectDisposedException)
+                catch (Exception ex) when (ex is ObjectDisposedException || ex is CommunicationException || ex is TimeoutException)
                 {
-                    // A disposed channel means the client has gone, so it is dropped and not
-                    // called again.
-                    InstancedComm.GetInstance().subscribedClients.RemoveAll(client => ReferenceEquals(client, temp));
+                    // A disposed, faulted or timed-out channel means the client has gone, so it is
+                    // dropped and not called again.
+                    lock (InstancedComm.GetInstance().subscribedClients)
+                    {
+                        InstancedComm.GetInstance().subscribedClients.RemoveAll(client => ReferenceEquals(client, temp));
+                    }
                 }
             }
         }
@@ -75,10 +87,13 @@ namespace WCFServiceNamespace
                 // Throws outside a service call context, which is caught here and reported as
                 // false.
                 ICallback proxy = OperationContext.Current.GetCallbackChannel<ICallback>();
-                if (!InstancedComm.GetInstance().subscribedClients.Exists(SessionOf(proxy)))
+                lock (InstancedComm.GetInstance().subscribedClients)
                 {
-                    InstancedComm.GetInstance().subscribedClients.Add(proxy);
-                    InstancedComm.GetInstance().trz_service.TraceMsgInfo("Client added");
+                    if (!InstancedComm.GetInstance().subscribedClients.Exists(SessionOf(proxy)))
+                    {
+                        InstancedComm.GetInstance().subscribedClients.Add(proxy);
+                        InstancedComm.GetInstance().trz_service.TraceMsgInfo("Client added");
+                    }
                 }
                 return true;
             }
@@ -97,9 +112,12 @@ namespace WCFServiceNamespace
             try
             {
                 ICallback proxy = OperationContext.Current.GetCallbackChannel<ICallback>();
-                if (InstancedComm.GetInstance().subscribedClients.Exists(SessionOf(proxy)))
+                lock (InstancedComm.GetInstance().subscribedClients)
                 {
-                    InstancedComm.GetInstance().subscribedClients.RemoveAll(SessionOf(proxy));
+                    if (InstancedComm.GetInstance().subscribedClients.Exists(SessionOf(proxy)))
+                    {
+                        InstancedComm.GetInstance().subscribedClients.RemoveAll(SessionOf(proxy));
+                    }
                 }
                 return true;
             }

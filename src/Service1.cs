@@ -68,8 +68,13 @@ namespace WCFServiceNamespace
             catch (Exception e)
             {
                 InstancedComm.GetInstance().trz_service.TraceMsgError("An exception occurred: " + e.Message);
-                // On any startup failure the host is torn down so no half-open listener remains.
-                selfHost.Abort();
+                // On any startup failure the host is torn down so no half-open listener remains, and
+                // the start fails so the service manager does not see the service as running.
+                if (selfHost != null)
+                {
+                    selfHost.Abort();
+                }
+                throw;
             }
             
         }

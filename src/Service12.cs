@@ -105,7 +105,11 @@ namespace WCFServiceNamespace
                             // Each handler runs asynchronously, so a slow client does not delay
                             // the ten-second cycle; the counter goes up once per handler per
                             // round.
-                            handler.BeginInvoke(++InstancedComm.GetInstance().numCallbacksMade, null, null);
+                            handler.BeginInvoke(++InstancedComm.GetInstance().numCallbacksMade, result =>
+                            {
+                                try { handler.EndInvoke(result); }
+                                catch (Exception err) { trz_service.TraceMsgInfo(err.ToString()); }
+                            }, null);
                         });
                     }
                 }

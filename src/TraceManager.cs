@@ -73,6 +73,7 @@ namespace WCFServiceNamespace
         public void CloseTrace()
         {
             trzlstnr.Flush();
+            trzlstnr.Close();
             // Clears every listener in the process, not only this manager's.
             Trace.Listeners.Clear();
         }
@@ -247,33 +248,51 @@ namespace WCFServiceNamespace
         {
             // Serializes writes so rotation and writing are not interleaved between threads.
             mut.WaitOne();
-            CheckCurrentFile();
+            try
+            {
+                CheckCurrentFile();
 
-            trzlstnr.TraceData(new TraceEventCache(), null, TraceEventType.Information, 1, FormatMsg(strMessage));
-            trzlstnr.Flush();
-            mut.ReleaseMutex();
+                trzlstnr.TraceData(new TraceEventCache(), null, TraceEventType.Information, 1, FormatMsg(strMessage));
+                trzlstnr.Flush();
+            }
+            finally
+            {
+                mut.ReleaseMutex();
+            }
         }
 
         public void TraceMsgWarning(String strMessage)
         {
             mut.WaitOne();
-            CheckCurrentFile();
+            try
+            {
+                CheckCurrentFile();
 
-            trzlstnr.TraceData(new TraceEventCache(), null, TraceEventType.Warning, 1, FormatMsg(strMessage));
-            trzlstnr.Flush();
-            mut.ReleaseMutex();
+                trzlstnr.TraceData(new TraceEventCache(), null, TraceEventType.Warning, 1, FormatMsg(strMessage));
+                trzlstnr.Flush();
+            }
+            finally
+            {
+                mut.ReleaseMutex();
+            }
         }
 
         public void TraceMsgError(String strMessage)
         {
             mut.WaitOne();
-            CheckCurrentFile();
-            // Error entries are indented one extra level so they stand out in the file.
-            trzlstnr.IndentLevel++;
-            trzlstnr.TraceData(new TraceEventCache(), null, TraceEventType.Error, 1, FormatMsg(strMessage));
-            trzlstnr.IndentLevel--;
-            trzlstnr.Flush();
-            mut.ReleaseMutex();
+            try
+            {
+                CheckCurrentFile();
+                // Error entries are indented one extra level so they stand out in the file.
+                trzlstnr.IndentLevel++;
+                trzlstnr.TraceData(new TraceEventCache(), null, TraceEventType.Error, 1, FormatMsg(strMessage));
+                trzlstnr.IndentLevel--;
+                trzlstnr.Flush();
+            }
+            finally
+            {
+                mut.ReleaseMutex();
+            }
         }
 
         public int NumTraceFiles
@@ -294,7 +313,9 @@ namespace WCFServiceNamespace
         private string FormatMsg(string strMessage)
         {
             // Appends milliseconds padded to three digits, for example "...12:03:04.007> msg".
-            return System.DateTime.Now.ToString() + "." + System.DateTime.Now.Millisecond.ToString().PadLeft(3, '0') + "> " + strMessage;
+            // Both parts come from one reading of the clock.
+            DateTime now = System.DateTime.Now;
+            return now.ToString() + "." + now.Millisecond.ToString().PadLeft(3, '0') + "> " + strMessage;
         }
     }
 }

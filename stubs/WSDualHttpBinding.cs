@@ -240,9 +240,17 @@ namespace System.ServiceModel
             request.Proxy = null;
             request.Timeout = (int)Math.Min(timeout.TotalMilliseconds, int.MaxValue);
             request.ContentType = encoder.ContentType;
-            using (Stream body = request.GetRequestStream())
-                encoder.WriteMessage(message, body);
-            request.GetResponse().Close();
+            try
+            {
+                using (Stream body = request.GetRequestStream())
+                    encoder.WriteMessage(message, body);
+                request.GetResponse().Close();
+            }
+            catch (WebException e)
+            {
+                // As a WCF transport reports it: a timeout is a TimeoutException, any other failure a CommunicationException.
+                throw e.Status == WebExceptionStatus.Timeout ? (Exception)new TimeoutException(e.Message, e) : new CommunicationException(e.Message, e);
+            }
         }
 
         public void Send(Message message) { Send(message, DefaultSendTimeout); }

@@ -44,7 +44,7 @@ namespace WCFService.Tests
         }
 
         [Fact]
-        public void StartWithPortTakenLogsTheErrorAndGoesOn()
+        public void StartWithPortTakenLogsTheErrorAndFails()
         {
             var holder = new TcpListener(IPAddress.Loopback, 8000);
             holder.Start();
@@ -53,7 +53,7 @@ namespace WCFService.Tests
                 using (var service = new RunningService())
                 {
                     Assert.Contains("An exception occurred: ", RunningService.Log());
-                    Assert.True(service.Running);
+                    Assert.True(RunningService.Eventually(() => !service.Running, 20));
                 }
             }
             finally
@@ -102,17 +102,21 @@ namespace WCFService.Tests
         }
 
         [Fact]
-        public void ClosedClientIsDroppedAndTheOthersStillGetCallbacks()
+        public void ClosedOrAbortedClientIsDroppedAndTheOthersStillGetCallbacks()
         {
             using (new RunningService())
             {
                 var closing = new Callbacks();
                 var staying = new Callbacks();
+                ICalculator droppingClient = RunningService.Connect(new Callbacks());
                 ICalculator closingClient = RunningService.Connect(closing);
                 ICalculator stayingClient = RunningService.Connect(staying);
+                Assert.True(droppingClient.Subscribe());
                 Assert.True(closingClient.Subscribe());
                 Assert.True(stayingClient.Subscribe());
                 Assert.True(RunningService.Eventually(() => staying.Count == 1, 25));
+                // A dropped connection: the client goes without telling the service, whose callbacks then fail.
+                ((IClientChannel)droppingClient).Abort();
                 // Mono's duplex client closes its channel, then waits out the timeout for a signal from its
                 // receive loop that never comes, and ends Close with a TimeoutException.
                 try { ((IClientChannel)closingClient).Close(TimeSpan.FromSeconds(5)); }

@@ -2,7 +2,6 @@ using System;
 using System.ServiceModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
-using System.Configuration.Install;
 
 
 namespace WCFServiceNamespace

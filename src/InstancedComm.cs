@@ -9,8 +9,6 @@ using System.Configuration.Install;
 using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Threading;
-using System.Reflection;
-using System.Configuration.Install;
 
 namespace WCFServiceNamespace
 {

@@ -1,7 +1,6 @@
 using System.ServiceModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
-using System.Configuration.Install;
 
 
 namespace WCFServiceNamespace

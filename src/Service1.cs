@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
 using System.Threading;
-using System.Configuration.Install;
 
 namespace WCFServiceNamespace
 {

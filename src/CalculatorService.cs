@@ -58,10 +58,9 @@ namespace WCFServiceNamespace
             }
             foreach (var proxy in clients)
             {
-                var temp = proxy;
                 try
                 {
-                    action(temp);
+                    action(proxy);
                 }
                 catch (Exception ex) when (ex is ObjectDisposedException || ex is CommunicationException || ex is TimeoutException)
                 {
@@ -69,7 +68,7 @@ namespace WCFServiceNamespace
                     // dropped and not called again.
                     lock (InstancedComm.GetInstance().subscribedClients)
                     {
-                        InstancedComm.GetInstance().subscribedClients.RemoveAll(client => ReferenceEquals(client, temp));
+                        InstancedComm.GetInstance().subscribedClients.RemoveAll(client => ReferenceEquals(client, proxy));
                     }
                 }
             }

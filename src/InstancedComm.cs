@@ -52,7 +52,7 @@ namespace WCFServiceNamespace
         /// </summary>
         public InstancedComm()
         {
-            int cantidadlogs = Convert.ToInt32(10);
+            int cantidadlogs = 10;
             int tamlog = 1024;
 
             // Uses the entry assembly's folder, so logs sit next to the program whatever the
